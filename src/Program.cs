@@ -34,10 +34,8 @@ namespace UARTPortSort
                 string registryPath = "SYSTEM\\CurrentControlSet\\Enum\\" + i + "\\Device Parameters";
                 RegistryKey subKey;
                 subKey = Registry.LocalMachine.OpenSubKey(registryPath);
-                if (subKey != null)
+                if (subKey != null && subKey.GetValue("PortName") != null)
                 {
-                    // A missing PortName value makes GetValue return null, and ToString then
-                    // throws.
                     currentPortList.Add(subKey.GetValue("PortName").ToString());
                     subKey.Close();
 
@@ -45,8 +43,8 @@ namespace UARTPortSort
                 else
                 {
                     Console.WriteLine("Instance path error.");
-                    // The program exits at the first adapter whose key is missing, so no registry
-                    // changes are made for any adapter.
+                    // The program exits at the first adapter whose key or PortName is missing, so no
+                    // registry changes are made for any adapter.
                     Environment.Exit(0);
                 }
             }
@@ -78,9 +76,10 @@ namespace UARTPortSort
         }
         public static void GetWin32PnPSignedDriverInstancePath(ref List<string> instancePath)
         {
-            // Only FTDI bus devices with the two listed product IDs are collected. The PortName
-            // lookup later in the run depends on each DeviceID also being the path under Enum.
-            foreach (var i in _helper.Query<Win32PnPSignedDriver>().Where(x => x.DeviceID.Contains("FTDIBUS\\VID_0403+PID_6015") || x.DeviceID.Contains("FTDIBUS\\VID_0403+PID_6011")).ToList())
+            // Only FTDI bus devices with the two listed product IDs are collected; entries without a
+            // DeviceID are skipped. The PortName lookup later in the run depends on each DeviceID
+            // also being the path under Enum.
+            foreach (var i in _helper.Query<Win32PnPSignedDriver>().Where(x => x.DeviceID != null && (x.DeviceID.Contains("FTDIBUS\\VID_0403+PID_6015") || x.DeviceID.Contains("FTDIBUS\\VID_0403+PID_6011"))).ToList())
             {
                 instancePath.Add(i.DeviceID);
             }
@@ -132,6 +131,7 @@ namespace UARTPortSort
             // only prints an error, and the loop carries on.
             registryPathList.Add("SYSTEM\\ControlSet001\\Enum\\" + instancePath);
             registryPathList.Add("SYSTEM\\CurrentControlSet\\Enum\\" + instancePath);
+            bool written = true;
             foreach (var i in registryPathList)
             {
                 RegistryKey subKey;
@@ -146,10 +146,12 @@ namespace UARTPortSort
                 else
                 {
                     Console.WriteLine("Change {0} name error.", friendlyName);
+                    written = false;
                 }
             }
-            // This message prints even when one or both registry writes failed above.
-            Console.WriteLine("Change {0} name successfully.", friendlyName);
+            // Success is reported only when both registry writes above succeeded.
+            if (written)
+                Console.WriteLine("Change {0} name successfully.", friendlyName);
         }
 
         static void ChangePortNumber(string instancePath, string setablePortNumber)
@@ -157,6 +159,7 @@ namespace UARTPortSort
             List<string> registryPathList = new List<string>();
             registryPathList.Add("SYSTEM\\ControlSet001\\Enum\\" + instancePath + "\\Device Parameters");
             registryPathList.Add("SYSTEM\\CurrentControlSet\\Enum\\" + instancePath + "\\Device Parameters");
+            bool written = true;
             foreach (var i in registryPathList)
             {
                 RegistryKey subKey;
@@ -169,9 +172,11 @@ namespace UARTPortSort
                 else
                 {
                     Console.WriteLine("Change {0} error.", setablePortNumber);
+                    written = false;
                 }
             }
-            Console.WriteLine("Change {0} successfully.", setablePortNumber);
+            if (written)
+                Console.WriteLine("Change {0} successfully.", setablePortNumber);
         }
     }
 }

@@ -114,6 +114,7 @@ namespace UARTPortSort.Tests
 
             Assert.Contains("Change USB Serial Port (COM10) name error.", output);
             Assert.Contains("Change COM10 error.", output);
+            Assert.DoesNotContain("successfully", output);
             AssertDevice("CurrentControlSet", A, "COM10", "USB Serial Port (COM10)");
         }
     }
