@@ -22,7 +22,7 @@ namespace UARTPortSort
             GetInstancePath(ref _instancePath);
             GetCurrentPort(_instancePath, ref _currentPortNumber);
             SortSetablePort(_currentPortNumber, ref _setablePortNumber);
-            CreateFirendlyName(_setablePortNumber, ref _friendlyName);
+            CreateFriendlyName(_setablePortNumber, ref _friendlyName);
             ChangePortParameter(_instancePath, _friendlyName, _setablePortNumber);
 
             Console.WriteLine("Please restart the computer.");
@@ -97,7 +97,7 @@ namespace UARTPortSort
             // alone decides the pairing.
             instancePath.Reverse();
         }
-        static void CreateFirendlyName(List<string> setablePortList, ref List<string> friendlyName)
+        static void CreateFriendlyName(List<string> setablePortList, ref List<string> friendlyName)
         {
             foreach (var i in setablePortList)
             {
