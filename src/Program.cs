@@ -52,19 +52,19 @@ namespace UARTPortSort
         }
         static void SortSetablePort(List<string> currentPortList, ref List<string> setablePortList)
         {
-            List<int> setablePortString = new List<int>();
+            List<int> portNumbers = new List<int>();
             foreach (var i in currentPortList)
             {
                 var splitList = Regex.Split(i, "COM");
                 // Text after the first "COM" must parse as an integer, so "COM7" yields 7. A name
                 // without "COM" makes splitList[1] throw, and a name like "COM7a" throws a
                 // FormatException.
-                setablePortString.Add(Convert.ToInt32(splitList[1]));
+                portNumbers.Add(Convert.ToInt32(splitList[1]));
             }
             // Sorting numerically rather than as strings keeps COM10 after COM9, so { "COM10",
             // "COM3", "COM9" } becomes COM3, COM9, COM10.
-            setablePortString.Sort();
-            foreach (var i in setablePortString)
+            portNumbers.Sort();
+            foreach (var i in portNumbers)
             {
                 setablePortList.Add("COM" + i);
             }
