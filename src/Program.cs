@@ -101,8 +101,7 @@ namespace UARTPortSort
         {
             foreach (var i in setablePortList)
             {
-                string createName = "USB Serial Port (" + i + ")";
-                friendlyName.Add(createName);
+                friendlyName.Add("USB Serial Port (" + i + ")");
             }
         }
         static void ShowListString(string listName, List<string> listString)
