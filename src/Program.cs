@@ -76,10 +76,9 @@ namespace UARTPortSort
         }
         public static void GetWin32PnPSignedDriverInstancePath(ref List<string> instancePath)
         {
-            // Only FTDI bus devices with the two listed product IDs are collected; entries without a
-            // DeviceID are skipped. The PortName lookup later in the run depends on each DeviceID
-            // also being the path under Enum.
-            foreach (var i in _helper.Query<Win32PnPSignedDriver>().Where(x => x.DeviceID != null && (x.DeviceID.Contains("FTDIBUS\\VID_0403+PID_6015") || x.DeviceID.Contains("FTDIBUS\\VID_0403+PID_6011"))).ToList())
+            // Only FTDI bus devices with the two listed product IDs are collected. The PortName
+            // lookup later in the run depends on each DeviceID also being the path under Enum.
+            foreach (var i in _helper.Query<Win32PnPSignedDriver>().Where(x => x.DeviceID != null && (x.DeviceID.Contains("FTDIBUS\\VID_0403+PID_6015") || x.DeviceID.Contains("FTDIBUS\\VID_0403+PID_6011"))))
             {
                 instancePath.Add(i.DeviceID);
             }
